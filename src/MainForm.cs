@@ -260,6 +260,8 @@ namespace TaldeZo
                 Text = glyph, Font = new Font("Segoe MDL2 Assets", 12F),
                 FlatStyle = FlatStyle.Flat, TabStop = false,
                 TextAlign = ContentAlignment.MiddleCenter,
+                // No margin, so the nav strip lays its buttons out in the 46px slots of LayoutAll.
+                Margin = new Padding(0),
             };
             btn.FlatAppearance.BorderSize = 0;
             btn.FlatAppearance.MouseOverBackColor = Color.FromArgb(230, 230, 230);
@@ -1012,9 +1014,9 @@ namespace TaldeZo
                     WrapContents = false, Padding = new Padding(36, 16, 30, 8) };
                 try
                 {
-                    // A forward-slash relative path becomes a Windows path under the executable
-                    // folder.
-                    string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relativePath.Replace('/', '\\'));
+                    // A forward-slash relative path becomes a path under the executable folder, with the
+                    // platform's separator.
+                    string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relativePath.Replace('/', Path.DirectorySeparatorChar));
                     if (File.Exists(path))
                         col.Controls.Add(new PictureBox
                         {

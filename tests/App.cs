@@ -1,0 +1,127 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TaldeZo.Tests
+{
+    /// <summary>
+    /// The main window as Program starts it, with the user's clicks and keys, and no saved settings
+    /// before or after.
+    /// </summary>
+    internal sealed class App : IDisposable
+    {
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        public MainForm Form;
+
+        public App(bool show = true)
+        {
+            ResetSettings();
+            Form = new MainForm();
+            if (show) { Form.Show(); Pump(); }
+        }
+
+        // Back to the defaults, as if nothing was saved. Mono's Reset only resets values already read.
+        public static void ResetSettings()
+        {
+            var settings = new Settings();
+            bool unused = settings.LightMode;
+            settings.Reset();
+        }
+
+        public static string Url(string name) =>
+            (string)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        public CoreWebView2 Core => Get<WebView2>("_web").CoreWebView2;
+
+        public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, Private).GetValue(Form);
+
+        public string ToastText => Get<Form>("_toast")?.Controls[0].Text;
+
+        public static void Pump(int ms = 150)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            while (DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(5); }
+        }
+
+        public static void Click(Control c)
+        {
+            typeof(Control).GetMethod("OnClick", Private).Invoke(c, new object[] { EventArgs.Empty });
+            Pump();
+        }
+
+        public void Click(string text) => Click(Find(Form, text));
+
+        public void Key(Keys keys)
+        {
+            typeof(Control).GetMethod("OnKeyDown", Private).Invoke(Form, new object[] { new KeyEventArgs(keys) });
+            Pump();
+        }
+
+        public static Control Find(Control root, string text)
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c.Text == text) return c;
+                Control inner = Find(c, text);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+
+        public static bool Shows(Control root, Func<Control, bool> match) =>
+            root.Controls.Cast<Control>().Any(c => match(c) || Shows(c, match));
+
+        // Clicks button and returns the drop-down menu that it opens.
+        public static ToolStripDropDown ClickForMenu(Control button)
+        {
+            var filter = new MenuFilter();
+            Application.AddMessageFilter(filter);
+            Click(button);
+            Pump(300);
+            Application.RemoveMessageFilter(filter);
+            return filter.Menu;
+        }
+
+        private sealed class MenuFilter : IMessageFilter
+        {
+            public ToolStripDropDown Menu;
+
+            public bool PreFilterMessage(ref Message m)
+            {
+                Menu = Control.FromHandle(m.HWnd) as ToolStripDropDown ?? Menu;
+                return false;
+            }
+        }
+
+        // Runs inspect on the modal dialog titled title once it is open, then presses its button.
+        public static void OnDialog(string title, Action<Form> inspect, string button)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                Form dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+                if (dlg == null) return;
+                timer.Stop();
+                inspect(dlg);
+                Click(Find(dlg, button));
+            };
+            timer.Start();
+        }
+
+        public void Dispose()
+        {
+            if (!Form.IsDisposed) Form.Close();
+            Form.Dispose();
+            Pump(50);
+            ResetSettings();
+            CoreWebView2Environment.SimulateNoRuntime(false);
+        }
+    }
+}
