@@ -78,8 +78,8 @@ namespace TaldeZo.Tests
         public static bool Shows(Control root, Func<Control, bool> match) =>
             root.Controls.Cast<Control>().Any(c => match(c) || Shows(c, match));
 
-        // Clicks button and returns the drop-down menu that it opens.
-        public static ToolStripDropDown ClickForMenu(Control button)
+        // Clicks button and returns the menu that it opens; a test closes what it leaves open.
+        public static ContextMenuStrip ClickForMenu(Control button)
         {
             var filter = new MenuFilter();
             Application.AddMessageFilter(filter);
@@ -91,11 +91,12 @@ namespace TaldeZo.Tests
 
         private sealed class MenuFilter : IMessageFilter
         {
-            public ToolStripDropDown Menu;
+            public ContextMenuStrip Menu;
 
             public bool PreFilterMessage(ref Message m)
             {
-                Menu = Control.FromHandle(m.HWnd) as ToolStripDropDown ?? Menu;
+                var menu = Control.FromHandle(m.HWnd) as ContextMenuStrip;
+                if (menu != null && menu.Visible) Menu = menu;
                 return false;
             }
         }

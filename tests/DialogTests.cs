@@ -71,7 +71,7 @@ namespace TaldeZo.Tests
             {
                 string help = null;
                 App.OnDialog("帮助", dlg => App.Shows(dlg, c => (help = c.Text).Contains("当前版本")), "确定");
-                ToolStripDropDown menu = App.ClickForMenu(app.Get<Panel>("_titleBar").Controls[2].Controls[3]);
+                ContextMenuStrip menu = App.ClickForMenu(app.Get<Panel>("_titleBar").Controls[2].Controls[3]);
                 menu.Items[0].PerformClick();
                 App.Pump();
                 Assert.Contains("当前版本：2.1", help);

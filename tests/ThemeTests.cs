@@ -18,7 +18,9 @@ namespace TaldeZo.Tests
                 Assert.Equal(Color.FromArgb(68, 68, 68), app.Form.BackColor);
                 Assert.False(new Settings().LightMode);
                 Control more = app.Get<Panel>("_titleBar").Controls[2].Controls[3];
-                Assert.Equal(Color.FromArgb(43, 43, 43), App.ClickForMenu(more).BackColor);
+                ContextMenuStrip menu = App.ClickForMenu(more);
+                Assert.Equal(Color.FromArgb(43, 43, 43), menu.BackColor);
+                menu.Close();
 
                 using (var restart = new MainForm())
                     Assert.Equal(Color.FromArgb(68, 68, 68), restart.BackColor);
