@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -13,14 +15,43 @@ namespace TaldeZo.Tests
 {
     /// <summary>
     /// The main window as Program starts it, with the user's clicks and keys, and no saved settings
-    /// before or after.
+    /// before or after. All windows of the tests live on one UI thread: Mono's WinForms is not safe
+    /// across threads.
     /// </summary>
     internal sealed class App : IDisposable
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        private static readonly BlockingCollection<Action> UiWork = StartUiThread();
         public MainForm Form;
 
-        public App(bool show = true)
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            var work = new BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); })
+                { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        // Runs a test's body on the UI thread, with the main window started (and shown, unless show is false).
+        public static void Run(Action<App> body, bool show = true)
+        {
+            ExceptionDispatchInfo failure = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                UiWork.Add(() =>
+                {
+                    try { using (var app = new App(show)) body(app); }
+                    catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            failure?.Throw();
+        }
+
+        private App(bool show)
         {
             ResetSettings();
             Form = new MainForm();
