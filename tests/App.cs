@@ -22,7 +22,7 @@ namespace TaldeZo.Tests
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
         private static readonly BlockingCollection<Action> UiWork = StartUiThread();
-        public MainForm Form;
+        public readonly MainForm Form;
 
         private static BlockingCollection<Action> StartUiThread()
         {
@@ -59,7 +59,7 @@ namespace TaldeZo.Tests
         }
 
         // Back to the defaults, as if nothing was saved. Mono's Reset only resets values already read.
-        public static void ResetSettings()
+        private static void ResetSettings()
         {
             var settings = new Settings();
             bool unused = settings.LightMode;

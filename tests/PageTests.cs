@@ -16,6 +16,8 @@ namespace TaldeZo.Tests
             Assert.True(app.Get<WebView2>("_web").Visible);
             Assert.False(app.Get<Panel>("_errorPanel").Visible);
             Assert.False(app.Core.Settings.AreDevToolsEnabled);
+            Control nav = app.Get<Panel>("_titleBar").Controls[2];
+            Assert.Equal(nav.Width, nav.Controls[3].Right);
         });
 
         [Fact]
