@@ -69,6 +69,9 @@ namespace TaldeZo.Tests
         public static string Url(string name) =>
             (string)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
+        // The title bar's forward, back, reload and more buttons, in that order.
+        public Control Nav => Get<Panel>("_titleBar").Controls[2];
+
         public CoreWebView2 Core => Get<WebView2>("_web").CoreWebView2;
 
         public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, Private).GetValue(Form);

@@ -60,7 +60,7 @@ namespace TaldeZo.Tests
         {
             string help = null;
             App.OnDialog("帮助", dlg => App.Shows(dlg, c => (help = c.Text).Contains("当前版本")), "确定");
-            ContextMenuStrip menu = App.ClickForMenu(app.Get<Panel>("_titleBar").Controls[2].Controls[3]);
+            ContextMenuStrip menu = App.ClickForMenu(app.Nav.Controls[3]);
             menu.Items[0].PerformClick();
             App.Pump();
             Assert.Contains("当前版本：2.1", help);
@@ -69,7 +69,7 @@ namespace TaldeZo.Tests
         [Fact]
         public void ExitAsksFirstAndClosesSavingTheSettings() => App.Run(app =>
         {
-            Control more = app.Get<Panel>("_titleBar").Controls[2].Controls[3];
+            Control more = app.Nav.Controls[3];
             App.OnDialog("退出", dlg => { }, "取消");
             App.ClickForMenu(more).Items[1].PerformClick();
             App.Pump();

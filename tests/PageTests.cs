@@ -16,7 +16,7 @@ namespace TaldeZo.Tests
             Assert.True(app.Get<WebView2>("_web").Visible);
             Assert.False(app.Get<Panel>("_errorPanel").Visible);
             Assert.False(app.Core.Settings.AreDevToolsEnabled);
-            Control nav = app.Get<Panel>("_titleBar").Controls[2];
+            Control nav = app.Nav;
             Assert.Equal(nav.Width, nav.Controls[3].Right);
         });
 
@@ -38,7 +38,7 @@ namespace TaldeZo.Tests
         public void BackForwardAndReloadByButtonAndKey() => App.Run(app =>
         {
             app.Click("星辰网盘");
-            Control nav = app.Get<Panel>("_titleBar").Controls[2];
+            Control nav = app.Nav;
             App.Click(nav.Controls[1]);
             Assert.Equal(App.Url("MainUrl"), app.Core.Source);
             App.Click(nav.Controls[0]);

@@ -15,7 +15,7 @@ namespace TaldeZo.Tests
             Assert.Equal(Color.FromArgb(28, 28, 28), app.Get<Panel>("_titleBar").BackColor);
             Assert.Equal(Color.FromArgb(68, 68, 68), app.Form.BackColor);
             Assert.False(new Settings().LightMode);
-            Control more = app.Get<Panel>("_titleBar").Controls[2].Controls[3];
+            Control more = app.Nav.Controls[3];
             ContextMenuStrip menu = App.ClickForMenu(more);
             Assert.Equal(Color.FromArgb(43, 43, 43), menu.BackColor);
             menu.Close();
