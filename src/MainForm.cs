@@ -677,6 +677,8 @@ namespace TaldeZo
             // Deferred through BeginInvoke so the modal dialog opens after the menu has closed.
             menu.Items.Add("帮助", null, (s, e) => BeginInvoke(new Action(ShowHelp)));
             menu.Items.Add("退出", null, (s, e) => BeginInvoke(new Action(ConfirmExit)));
+            // A new menu is made on each click, so the closed one is released once its click is handled.
+            menu.Closed += (s, e) => menu.BeginInvoke(new Action(menu.Dispose));
             if (_dark)
             {
                 menu.BackColor = Color.FromArgb(43, 43, 43);
@@ -872,11 +874,15 @@ namespace TaldeZo
                 {
                     string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "icon.png");
                     if (File.Exists(iconPath))
+                    {
+                        Image image = Image.FromFile(iconPath);
+                        dlg.Disposed += (s, e) => image.Dispose();
                         md.Controls.Add(new PictureBox
                         {
-                            Image = Image.FromFile(iconPath), SizeMode = PictureBoxSizeMode.Zoom,
+                            Image = image, SizeMode = PictureBoxSizeMode.Zoom,
                             Size = new Size(72, 72), Margin = new Padding(0, 4, 0, 8),
                         });
+                    }
                 }
                 catch { }
                 md.Controls.Add(AboutTitle("十一资料站APP 兼容模式"));
@@ -976,11 +982,15 @@ namespace TaldeZo
                 {
                     string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "qq_group.jpg");
                     if (File.Exists(path))
+                    {
+                        Image image = Image.FromFile(path);
+                        dlg.Disposed += (s, e) => image.Dispose();
                         col.Controls.Add(new PictureBox
                         {
-                            Image = Image.FromFile(path), SizeMode = PictureBoxSizeMode.Zoom,
+                            Image = image, SizeMode = PictureBoxSizeMode.Zoom,
                             Size = new Size(280, 353), Margin = new Padding(0, 0, 0, 8),
                         });
+                    }
                     else
                         col.Controls.Add(new Label { Text = "图片资源缺失：assets/qq_group.jpg",
                             AutoSize = true, ForeColor = Color.Firebrick });
@@ -1018,11 +1028,15 @@ namespace TaldeZo
                     // platform's separator.
                     string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relativePath.Replace('/', Path.DirectorySeparatorChar));
                     if (File.Exists(path))
+                    {
+                        Image image = Image.FromFile(path);
+                        dlg.Disposed += (s, e) => image.Dispose();
                         col.Controls.Add(new PictureBox
                         {
-                            Image = Image.FromFile(path), SizeMode = PictureBoxSizeMode.Zoom,
+                            Image = image, SizeMode = PictureBoxSizeMode.Zoom,
                             Size = new Size(248, 248), Margin = new Padding(0, 0, 0, 8),
                         });
+                    }
                     else
                         col.Controls.Add(new Label { Text = "图片资源缺失：" + relativePath,
                             AutoSize = true, ForeColor = Color.Firebrick });
@@ -1102,6 +1116,7 @@ namespace TaldeZo
                 Top + Height - toast.Height - 40);
             toast.Show(this);
             _toast = toast;
+            _toastTimer.Stop();
             _toastTimer.Start();
         }
 
