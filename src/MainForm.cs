@@ -158,7 +158,6 @@ namespace TaldeZo
             // The progress strip has exactly one child, the moving bar. ShowProgress, ProgressTick
             // and LayoutAll reach it as Controls[0].
             _progress.Controls.Add(new Panel { BackColor = Accent, Width = 40, Height = 2 });
-            _progress.Controls[0].Height = 2;
 
             // 内容
             _body = new Panel { BackColor = Color.White };
