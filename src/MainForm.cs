@@ -455,8 +455,8 @@ namespace TaldeZo
                 // reloads the last address.
                 core.ProcessFailed += (s, err) =>
                 {
-                    _lastError = "内核进程异常：" + err.ProcessFailedKind.ToString();
-                    Log("内核进程异常：" + err.ProcessFailedKind.ToString());
+                    _lastError = "内核进程异常：" + err.ProcessFailedKind;
+                    Log("内核进程异常：" + err.ProcessFailedKind);
                     ShowError(_lastError);
                 };
 
@@ -521,8 +521,8 @@ namespace TaldeZo
             HideProgress();
             if (!e.IsSuccess)
             {
-                _lastError = "加载失败：" + e.WebErrorStatus.ToString();
-                ShowError("页面加载失败（" + e.WebErrorStatus.ToString() + "）");
+                _lastError = "加载失败：" + e.WebErrorStatus;
+                ShowError("页面加载失败（" + e.WebErrorStatus + "）");
                 return;
             }
             HideError();
@@ -715,7 +715,7 @@ namespace TaldeZo
             // Only direct Button children are restyled. This covers the menu button, not the nav
             // buttons inside the flow panel.
             foreach (Control c in _titleBar.Controls)
-                if (c is Button) { var b = (Button)c; b.BackColor = titleColor; b.ForeColor = textColor;
+                if (c is Button b) { b.BackColor = titleColor; b.ForeColor = textColor;
                     b.FlatAppearance.MouseOverBackColor = _dark ? Color.FromArgb(58, 58, 58) : Color.FromArgb(238, 238, 238); }
             RestyleDrawerRows(_drawer, _dark);
             Dwm.UseDarkTitleBar(Handle, _dark);
