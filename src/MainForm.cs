@@ -867,7 +867,7 @@ namespace TaldeZo
             {
                 var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true,
                     Padding = new Padding(20, 12, 20, 12) };
-                var md = new FlowLayoutPanel { Dock = DockStyle.Top, FlowDirection = FlowDirection.TopDown,
+                var content = new FlowLayoutPanel { Dock = DockStyle.Top, FlowDirection = FlowDirection.TopDown,
                     WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
                 try
                 {
@@ -876,7 +876,7 @@ namespace TaldeZo
                     {
                         Image image = Image.FromFile(iconPath);
                         dlg.Disposed += (s, e) => image.Dispose();
-                        md.Controls.Add(new PictureBox
+                        content.Controls.Add(new PictureBox
                         {
                             Image = image, SizeMode = PictureBoxSizeMode.Zoom,
                             Size = new Size(72, 72), Margin = new Padding(0, 4, 0, 8),
@@ -884,9 +884,9 @@ namespace TaldeZo
                     }
                 }
                 catch { }
-                md.Controls.Add(AboutTitle("十一资料站APP 兼容模式"));
-                md.Controls.Add(AboutSub("2.1（Windows 兼容模式）"));
-                md.Controls.Add(Section("关于十一资料站APP（兼容模式）",
+                content.Controls.Add(AboutTitle("十一资料站APP 兼容模式"));
+                content.Controls.Add(AboutSub("2.1（Windows 兼容模式）"));
+                content.Controls.Add(Section("关于十一资料站APP（兼容模式）",
                     "十一资料站APP 2.1 是「十一资料站」项目下属的官方客户端。\r\n" +
                     "十一资料站于 2026 年 6 月 1 日正式开始公测，归属 syvalio studio。\r\n" +
                     "十一资料站是一个免费公益资源共享平台，所有资源免费共享，不设任何付费内容。\r\n\r\n" +
@@ -894,7 +894,7 @@ namespace TaldeZo
                     "Flutter 标准版无法正常启动的环境准备，界面更朴素但兼容性更好。\r\n" +
                     "标准版（Flutter）与兼容模式的配置、数据分开保存，互不影响。\r\n\r\n" +
                     "本站所发布的一切资源均收集于互联网用户公开分享，版权归原作者所有，仅供学习与研究使用。"));
-                md.Controls.Add(Section("Syvalio Studio（鸡太美工作室）",
+                content.Controls.Add(Section("Syvalio Studio（鸡太美工作室）",
                     "Syvalio Studio（鸡太美工作室）成立于 2025 年 10 月 1 日，与国同庆，是一支由福建在校学生组成的技术团队。\r\n" +
                     "我们怀揣着对技术的热爱，致力于将所学知识转化为实际价值。\r\n\r\n" +
                     "团队成员涵盖系统开发、硬件维修、服务器运维、新媒体运营等多个领域。" +
@@ -902,10 +902,10 @@ namespace TaldeZo
                     "从 Windows 系统定制到手机硬件维修，从服务器搭建到公益学习资料分享，" +
                     "我们在不断探索中成长，用实际行动诠释年轻开发者的技术力量。\r\n\r\n" +
                     "官网：syvalio.top"));
-                md.Controls.Add(Section("WELRARIO Tech Team（锦鳞科技团队）",
+                content.Controls.Add(Section("WELRARIO Tech Team（锦鳞科技团队）",
                     "WELRARIO Tech Team（锦鳞科技团队）是由两位热衷于为爱发电的高中生组成的团队，" +
                     "怀着对技术的热忱，努力让技术为生活带来价值。"));
-                md.Controls.Add(Section("声明",
+                content.Controls.Add(Section("声明",
                     "十一资料站是一个免费公益资源共享平台，本站所发布的一切资源均收集于互联网用户公开分享，" +
                     "本站不对这些资源拥有任何版权，版权争议与本站无关，您必须在学习或使用后的24个小时之内，" +
                     "从您的设备中彻底删除上述内容。\r\n\r\n" +
@@ -921,9 +921,9 @@ namespace TaldeZo
                 catch { }
                 if (!string.IsNullOrEmpty(_lastError)) env += "\r\n上次错误：" + _lastError;
                 if (_diag.Count > 0) env += "\r\n" + string.Join("\r\n", _diag);
-                md.Controls.Add(AboutSub(env));
-                md.Controls.Add(AboutSub("© 2026 syvalio studio · 十一资料站"));
-                scroll.Controls.Add(md);
+                content.Controls.Add(AboutSub(env));
+                content.Controls.Add(AboutSub("© 2026 syvalio studio · 十一资料站"));
+                scroll.Controls.Add(content);
                 dlg.Controls.Add(scroll);
                 dlg.Controls.Add(DialogButtons(FlatButton("关闭", (s, e) => dlg.Close())));
                 dlg.ShowDialog(this);
